@@ -71,7 +71,7 @@ public sealed class DatabaseUser
     public string? Type { get; init; }
     /// <summary>
     /// MaskingPlan leaves these users out of MaskedUsers under every scope except
-    /// SelectedUsersOnly.
+    /// ListedUsersOnly.
     /// </summary>
     public bool AlwaysSeesRealData { get; init; }
     public string? Notes { get; init; }

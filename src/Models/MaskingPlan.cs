@@ -13,7 +13,7 @@ public sealed class MaskingPlan
     /// <summary>Users that masking should act on.</summary>
     public IReadOnlyList<string> MaskedUsers => Profile.Scope switch
     {
-        MaskingScope.SelectedUsersOnly => Profile.Users.Select(u => u.UserName).ToList(),
+        MaskingScope.ListedUsersOnly => Profile.Users.Select(u => u.UserName).ToList(),
         _ => AllUsers
             .Where(u => !u.AlwaysSeesRealData)
             .Select(u => u.Name)

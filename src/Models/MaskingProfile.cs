@@ -90,7 +90,7 @@ public class MaskingRule
 }
 
 /// <summary>
-/// A user that masking applies to under <see cref="MaskingScope.SelectedUsersOnly"/> (or is exempted from,
+/// A user that masking applies to under <see cref="MaskingScope.ListedUsersOnly"/> (or is exempted from,
 /// under <see cref="MaskingScope.AllUsersExceptListed"/>) — one row per user.
 /// </summary>
 public class MaskingProfileUser

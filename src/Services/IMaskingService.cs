@@ -19,7 +19,7 @@ public interface IMaskingService
 
     Task<DatabaseProviderType> DetectProviderAsync(string connectionName, CancellationToken ct = default);
 
-    Task<(bool ok, string? error)> TestConnectionAsync(string connectionName,
+    Task<(bool Success, string Message)> TestConnectionAsync(string connectionName,
         DatabaseProviderType provider = DatabaseProviderType.Unknown, CancellationToken ct = default);
 
     Task<DatabaseSchema> GetSchemaAsync(string connectionName,

@@ -176,9 +176,9 @@ public sealed class MaskingService : IMaskingService
         if (profile.Id > 0)
         {
             // Successful remove returns the profile to Draft, successful apply marks it Applied,
-            // and any failure marks it Error. LastAppliedAt changes only on a successful apply.
+            // and any failure marks it Failed. LastAppliedAt changes only on a successful apply.
             profile.Status = result.Success ? remove ? ProfileStatus.Draft : ProfileStatus.Applied
-                : ProfileStatus.Error;
+                : ProfileStatus.Failed;
             if (result.Success && !remove)
             {
                 profile.LastAppliedAt = DateTimeOffset.UtcNow;
