@@ -41,7 +41,7 @@ public class LibraryTests
             ["ConnectionStrings:Secrets"] = "Host=secrets",
             ["ConnectionStrings:MAIN"] = "Host=shadowed",
         }).Build();
-        void Explicit(DalmeBexOptions o) => o.Connections["main"] = new("main", "Host=main", PostgreSql);
+        void Explicit(DalmeBexOptions o) => o.Connections["main"] = new("main", "Host=main", DatabaseProviderType.PostgreSql);
 
         using var plain = Host.Build(Explicit, configuration: configuration);
         Assert.Equal(["main"], (await plain.Get<IMaskingService>().GetConnectionsAsync()).Select(c => c.Name));
@@ -66,7 +66,7 @@ public class LibraryTests
         {
             foreach (var (name, cs, type) in new[]
             {
-                ("typed", "Data Source=x", PostgreSql),
+                ("typed", "Data Source=x", DatabaseProviderType.PostgreSql),
                 ("sqlserver", "Server=.;Initial Catalog=shop;Integrated Security=true", Unknown),
                 ("oracle", "Data Source=orcl;User Id=a;Password=b;DBA Privilege=SYSDBA", Unknown),
                 ("mysql", "Server=h;Database=shop;Uid=a;Pwd=b", Unknown),
@@ -77,7 +77,7 @@ public class LibraryTests
         });
         var service = sp.Get<IMaskingService>();
         foreach (var (name, expected) in new[]
-                 { ("typed", PostgreSql), ("sqlserver", SqlServer), ("oracle", Oracle), ("mysql", MySql), ("postgres", PostgreSql), ("none", Unknown) })
+                 { ("typed", DatabaseProviderType.PostgreSql), ("sqlserver", SqlServer), ("oracle", Oracle), ("mysql", MySql), ("postgres", DatabaseProviderType.PostgreSql), ("none", Unknown) })
             Assert.Equal(expected, await service.DetectProviderAsync(name));
 
         var undetected = await Assert.ThrowsAsync<MaskingException>(() => service.GetSchemaAsync("none"));
@@ -93,7 +93,7 @@ public class LibraryTests
             new() { Name = name, DataType = category.ToString(), Category = category, IsMaskable = maskable };
         var schema = new DatabaseSchema
         {
-            Provider = PostgreSql,
+            Provider = DatabaseProviderType.PostgreSql,
             DatabaseName = "shop",
             Tables = [new TableInfo { Schema = "public", Name = "customers", Columns =
             [
@@ -114,7 +114,7 @@ public class LibraryTests
     {
         var profile = new MaskingProfile
         {
-            Name = "customers", Description = "PII", ConnectionName = "main", Provider = PostgreSql,
+            Name = "customers", Description = "PII", ConnectionName = "main", Provider = DatabaseProviderType.PostgreSql,
             Scope = MaskingScope.AllUsersExceptListed, Users = [new() { UserName = "auditor" }],
         };
         var rule = new MaskingRule { Schema = "public", Table = "customers", Column = "email", DataType = "text", Category = ColumnDataCategory.Text };
