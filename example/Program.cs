@@ -1,5 +1,7 @@
-// The library's example: a host that masks one PostgreSQL connection with a profile read from a file.
+// The library's example: a host that masks one PostgreSQL connection with a profile read from a file,
+// either itself or, with --remote, through the masking backend at URL (stubs/Backend stands in for it).
 // Usage: dotnet run --project example -- "<connection string>" <profile.json>
+//        dotnet run --project example -- --remote <URL> <KEY> <profile.json>
 using DalmeBex.Configuration;
 using DalmeBex.PostgreSql;
 using DalmeBex.Serialization;
@@ -7,18 +9,22 @@ using DalmeBex.Services;
 using DalmeBex.Store;
 using Microsoft.Extensions.DependencyInjection;
 
-if (args.Length != 2)
+var remote = args is ["--remote", _, _, _];
+if (!remote && args.Length != 2)
 {
-    Console.Error.WriteLine("usage: <connection string> <profile.json>");
+    Console.Error.WriteLine("usage: <connection string> <profile.json> | --remote <URL> <KEY> <profile.json>");
     return 2;
 }
 
-var profile = MaskingProfileJson.Import(File.ReadAllText(args[1]));
+var profile = MaskingProfileJson.Import(File.ReadAllText(args[^1]));
 var connection = profile.ConnectionName;
 
 var services = new ServiceCollection().AddLogging();
-services.AddDalmeBex(o => o.Connections[connection] = new MaskingConnection(connection, args[0]))
-    .AddProvider<PostgreSqlMaskingProvider>();
+if (remote)
+    services.AddDalmeBex().UseRemoteServer(new Uri(args[1]), args[2]);
+else
+    services.AddDalmeBex(o => o.Connections[connection] = new MaskingConnection(connection, args[0]))
+        .AddProvider<PostgreSqlMaskingProvider>();
 await using var provider = services.BuildServiceProvider();
 using var scope = provider.CreateScope();
 var masking = scope.ServiceProvider.GetRequiredService<IMaskingService>();
