@@ -17,5 +17,7 @@ static class Host
         return services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true });
     }
 
+    public static async Task<Models.MaskingException> Fails(Func<Task> call) => await Assert.ThrowsAsync<Models.MaskingException>(call);
+
     public static T Get<T>(this ServiceProvider sp) where T : notnull => sp.CreateScope().ServiceProvider.GetRequiredService<T>();
 }

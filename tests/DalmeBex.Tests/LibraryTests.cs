@@ -80,9 +80,9 @@ public class LibraryTests
                  { ("typed", DatabaseProviderType.PostgreSql), ("sqlserver", SqlServer), ("oracle", Oracle), ("mysql", MySql), ("postgres", DatabaseProviderType.PostgreSql), ("none", Unknown) })
             Assert.Equal(expected, await service.DetectProviderAsync(name));
 
-        var undetected = await Assert.ThrowsAsync<MaskingException>(() => service.GetSchemaAsync("none"));
+        var undetected = await Host.Fails(() => service.GetSchemaAsync("none"));
         Assert.Equal(MaskingErrorCodes.ProviderNotDetected, undetected.Error.Code);
-        var missing = await Assert.ThrowsAsync<MaskingException>(() => service.GetSchemaAsync("typed"));
+        var missing = await Host.Fails(() => service.GetSchemaAsync("typed"));
         Assert.Equal(MaskingErrorCodes.ProviderNotInstalled, missing.Error.Code);
     }
 

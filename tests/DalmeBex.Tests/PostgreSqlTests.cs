@@ -7,8 +7,6 @@ namespace DalmeBex.Tests;
 /// <summary>The database jobs through MaskingService, with the PostgreSQL stand-in registered as a host registers it.</summary>
 public class PostgreSqlTests(ShopDatabase shop) : IClassFixture<ShopDatabase>
 {
-    static async Task<string> Code(Func<Task> call) => (await Assert.ThrowsAsync<MaskingException>(call)).Error.Code;
-
     [Fact]
     public async Task Connection_is_detected_and_tested()
     {
@@ -114,7 +112,7 @@ public class PostgreSqlTests(ShopDatabase shop) : IClassFixture<ShopDatabase>
         var real = Assert.Single((await service.PreviewDataAsync(profile, "shop", "customers", "dalmebex_auditor")).Rows);
         Assert.Equal([1, "ann@example.com", "555-0100", 52000m, "0x01"], real);
 
-        Assert.Equal(MaskingErrorCodes.TableNotFound, await Code(() => service.PreviewDataAsync(profile, "shop", "nothing", null)));
-        Assert.Equal(MaskingErrorCodes.DatabaseUserNotFound, await Code(() => service.PreviewDataAsync(profile, "shop", "customers", "ghost")));
+        Assert.Equal(MaskingErrorCodes.TableNotFound, (await Host.Fails(() => service.PreviewDataAsync(profile, "shop", "nothing", null))).Error.Code);
+        Assert.Equal(MaskingErrorCodes.DatabaseUserNotFound, (await Host.Fails(() => service.PreviewDataAsync(profile, "shop", "customers", "ghost"))).Error.Code);
     }
 }

@@ -23,8 +23,6 @@ public sealed class RemoteTests : IClassFixture<ShopDatabase>, IDisposable
 
     ServiceProvider Remote(string key = "test-key") => Host.Build(builder: b => b.UseRemoteServer(_backend.CreateClient(), key));
 
-    static async Task<MaskingException> Fails(Func<Task> call) => await Assert.ThrowsAsync<MaskingException>(call);
-
     [Fact]
     public async Task Apply_preview_and_remove_run_on_the_backend()
     {
@@ -60,10 +58,10 @@ public sealed class RemoteTests : IClassFixture<ShopDatabase>, IDisposable
     public async Task Failures_come_back_as_masking_exceptions()
     {
         using var wrongKey = Remote("wrong-key");
-        Assert.Equal(MaskingErrorCodes.BackendUnauthorized, (await Fails(() => wrongKey.Get<IMaskingService>().GetConnectionsAsync())).Error.Code);
+        Assert.Equal(MaskingErrorCodes.BackendUnauthorized, (await Host.Fails(() => wrongKey.Get<IMaskingService>().GetConnectionsAsync())).Error.Code);
 
         using var sp = Remote();
-        var unknown = (await Fails(() => sp.Get<IMaskingService>().GetSchemaAsync("nope"))).Error;
+        var unknown = (await Host.Fails(() => sp.Get<IMaskingService>().GetSchemaAsync("nope"))).Error;
         Assert.Equal((MaskingErrorCodes.ConnectionNotRegistered, "Connection 'nope' is not registered.", "nope"),
             (unknown.Code, unknown.Text, Assert.Single(unknown.Args)));
 
@@ -72,6 +70,6 @@ public sealed class RemoteTests : IClassFixture<ShopDatabase>, IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         using var nowhere = Host.Build(builder: b => b.UseRemoteServer(new Uri($"http://localhost:{port}/"), "test-key"));
-        Assert.Equal(MaskingErrorCodes.BackendUnreachable, (await Fails(() => nowhere.Get<IMaskingService>().GetConnectionsAsync())).Error.Code);
+        Assert.Equal(MaskingErrorCodes.BackendUnreachable, (await Host.Fails(() => nowhere.Get<IMaskingService>().GetConnectionsAsync())).Error.Code);
     }
 }

@@ -7,8 +7,6 @@ namespace DalmeBex.Tests;
 
 public class StoreTests
 {
-    static async Task<MaskingException> Fails(Func<Task> call) => await Assert.ThrowsAsync<MaskingException>(call);
-
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -37,7 +35,7 @@ public class StoreTests
         Assert.Equal(("updated", "phone", "auditor"), (loaded.Description, Assert.Single(loaded.Rules).Column, Assert.Single(loaded.Users).UserName));
         Assert.Single(await store.GetProfilesAsync());
 
-        var taken = await Fails(() => store.SaveProfileAsync(new MaskingProfile { Name = "customers", ConnectionName = "main" }));
+        var taken = await Host.Fails(() => store.SaveProfileAsync(new MaskingProfile { Name = "customers", ConnectionName = "main" }));
         Assert.Equal(MaskingErrorCodes.ProfileNameExists, taken.Error.Code);
 
         var appliedAt = DateTimeOffset.UtcNow;
@@ -58,6 +56,6 @@ public class StoreTests
                      () => store.UpdateStatusAsync(saved.Id, ProfileStatus.Draft, null),
                      () => store.SaveProfileAsync(saved),
                  })
-            Assert.Equal(MaskingErrorCodes.ProfileNotFound, (await Fails(call)).Error.Code);
+            Assert.Equal(MaskingErrorCodes.ProfileNotFound, (await Host.Fails(call)).Error.Code);
     }
 }
