@@ -45,8 +45,8 @@ public sealed class EfMaskingProfileStore : IMaskingProfileStore
         foreach (var user in saved.Users) { user.Id = 0; user.ProfileId = saved.Id; }
         if (saved.Id > 0)
         {
-            var existing = await db.Profiles.Include(p => p.Rules).Include(p => p.Users)
-                .FirstOrDefaultAsync(p => p.Id == saved.Id, ct) ?? throw NotFound(saved.Id);
+            var existing = await WithRulesAndUsers(db.Profiles).FirstOrDefaultAsync(p => p.Id == saved.Id, ct)
+                ?? throw NotFound(saved.Id);
             db.Rules.RemoveRange(existing.Rules);
             db.ProfileUsers.RemoveRange(existing.Users);
             db.Entry(existing).CurrentValues.SetValues(saved);
@@ -64,8 +64,7 @@ public sealed class EfMaskingProfileStore : IMaskingProfileStore
     public async Task DeleteProfileAsync(int id, CancellationToken ct = default)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
-        var profile = await db.Profiles.Include(p => p.Rules).Include(p => p.Users)
-            .FirstOrDefaultAsync(p => p.Id == id, ct) ?? throw NotFound(id);
+        var profile = await WithRulesAndUsers(db.Profiles).FirstOrDefaultAsync(p => p.Id == id, ct) ?? throw NotFound(id);
         db.Profiles.Remove(profile);
         await db.SaveChangesAsync(ct);
     }
@@ -95,6 +94,8 @@ public sealed class EfMaskingProfileStore : IMaskingProfileStore
             .OrderByDescending(a => a.Id).Take(take).ToListAsync(ct);
     }
 
-    private static IQueryable<MaskingProfile> Profiles(MaskingStoreDbContext db) =>
-        db.Profiles.AsNoTracking().Include(p => p.Rules).Include(p => p.Users);
+    private static IQueryable<MaskingProfile> Profiles(MaskingStoreDbContext db) => WithRulesAndUsers(db.Profiles.AsNoTracking());
+
+    private static IQueryable<MaskingProfile> WithRulesAndUsers(IQueryable<MaskingProfile> profiles) =>
+        profiles.Include(p => p.Rules).Include(p => p.Users);
 }
