@@ -73,7 +73,7 @@ public sealed record MaskFunction
         MaskFunctionType.Default => "default()",
         MaskFunctionType.Email => "email()",
         MaskFunctionType.Partial => $"partial({Prefix}, \"{Padding}\", {Suffix})",
-        MaskFunctionType.Random => $"random({RandomStart}, {RandomEnd})",
+        MaskFunctionType.Random => FormattableString.Invariant($"random({RandomStart}, {RandomEnd})"),
         MaskFunctionType.FixedText => $"fixed(\"{Padding}\")",
         _ => Type.ToString()
     };
