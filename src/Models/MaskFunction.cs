@@ -48,19 +48,19 @@ public sealed record MaskFunction
         {
             case MaskFunctionType.Partial:
                 // Both bounds are inclusive: 0 and 1000 pass.
-                if (Prefix < 0 || Prefix > 1000) yield return new MaskingMessage("PrefixOutOfRange", "Prefix must be between 0 and 1000.");
-                if (Suffix < 0 || Suffix > 1000) yield return new MaskingMessage("SuffixOutOfRange", "Suffix must be between 0 and 1000.");
+                if (Prefix < 0 || Prefix > 1000) yield return new MaskingMessage(MaskingErrorCodes.PrefixOutOfRange, "Prefix must be between 0 and 1000.");
+                if (Suffix < 0 || Suffix > 1000) yield return new MaskingMessage(MaskingErrorCodes.SuffixOutOfRange, "Suffix must be between 0 and 1000.");
                 // A null padding is tested as empty, which fails the one-character minimum.
                 if (!SafeText.IsMatch(Padding ?? ""))
-                    yield return new MaskingMessage("PaddingInvalid", "Padding must be 1-100 characters of letters, digits, spaces or - * # . _ @ / ( ) + : ,");
+                    yield return new MaskingMessage(MaskingErrorCodes.PaddingInvalid, "Padding must be 1-100 characters of letters, digits, spaces or - * # . _ @ / ( ) + : ,");
                 break;
             case MaskFunctionType.FixedText:
                 if (!SafeText.IsMatch(Padding ?? ""))
-                    yield return new MaskingMessage("FixedTextInvalid", "Fixed text must be 1-100 characters of letters, digits, spaces or - * # . _ @ / ( ) + : ,");
+                    yield return new MaskingMessage(MaskingErrorCodes.FixedTextInvalid, "Fixed text must be 1-100 characters of letters, digits, spaces or - * # . _ @ / ( ) + : ,");
                 break;
             case MaskFunctionType.Random:
                 // Equal bounds pass, giving a single-value range.
-                if (RandomStart > RandomEnd) yield return new MaskingMessage("RandomRangeInvalid", "Random start must be less than or equal to random end.");
+                if (RandomStart > RandomEnd) yield return new MaskingMessage(MaskingErrorCodes.RandomRangeInvalid, "Random start must be less than or equal to random end.");
                 break;
         }
     }

@@ -113,7 +113,7 @@ public sealed class RemoteMaskingClient
         catch (HttpRequestException ex)
         {
             // Surface the transport failure as a stable, matchable code.
-            throw new MaskingException(MaskingMessage.Create("BackendUnreachable", $"The masking backend at {baseUri} could not be reached: {ex.Message}", baseUri, ex.Message), ex);
+            throw new MaskingException(MaskingMessage.Create(MaskingErrorCodes.BackendUnreachable, $"The masking backend at {baseUri} could not be reached: {ex.Message}", baseUri, ex.Message), ex);
         }
         // The response is disposed only after the error or the body has been read from it.
         using (response)
@@ -176,10 +176,10 @@ public sealed class RemoteMaskingClient
     /// </summary>
     private static MaskingException StatusError(HttpResponseMessage response, string? detail) => new(response.StatusCode switch
     {
-        HttpStatusCode.Unauthorized => MaskingMessage.Create("BackendUnauthorized", detail ?? "The masking backend rejected the request: sign in again, or check that both applications use the same API key."),
-        HttpStatusCode.Forbidden => MaskingMessage.Create("BackendForbidden", detail ?? "You are not allowed to manage database masking (the backend authorization policy denied the request)."),
-        HttpStatusCode.NotFound => MaskingMessage.Create("BackendNotFound", detail ?? $"The masking API was not found at {response.RequestMessage?.RequestUri}. Call app.MapDalmeBexApi() in the backend.", response.RequestMessage?.RequestUri),
-        _ => MaskingMessage.Create("BackendError", $"The masking backend returned {(int)response.StatusCode} {response.ReasonPhrase}.", $"{(int)response.StatusCode} {response.ReasonPhrase}"),
+        HttpStatusCode.Unauthorized => MaskingMessage.Create(MaskingErrorCodes.BackendUnauthorized, detail ?? "The masking backend rejected the request: sign in again, or check that both applications use the same API key."),
+        HttpStatusCode.Forbidden => MaskingMessage.Create(MaskingErrorCodes.BackendForbidden, detail ?? "You are not allowed to manage database masking (the backend authorization policy denied the request)."),
+        HttpStatusCode.NotFound => MaskingMessage.Create(MaskingErrorCodes.BackendNotFound, detail ?? $"The masking API was not found at {response.RequestMessage?.RequestUri}. Call app.MapDalmeBexApi() in the backend.", response.RequestMessage?.RequestUri),
+        _ => MaskingMessage.Create(MaskingErrorCodes.BackendError, $"The masking backend returned {(int)response.StatusCode} {response.ReasonPhrase}.", $"{(int)response.StatusCode} {response.ReasonPhrase}"),
     });
 
     /// <summary>

@@ -61,14 +61,14 @@ public static class MaskingProfileJson
     {
         // Deserialize returns null when the JSON is the literal null.
         var document = JsonSerializer.Deserialize<ProfileDocument>(json, Options)
-            ?? throw new MaskingFormatException("ProfileDocumentEmpty", "Empty profile document.");
+            ?? throw new MaskingFormatException(MaskingErrorCodes.ProfileDocumentEmpty, "Empty profile document.");
 
         // This is an ordinal comparison. A file with no format field gives null here and is
         // rejected too.
         if (document.Format != FormatId)
         {
             throw new MaskingFormatException(
-                "ProfileFormatUnsupported",
+                MaskingErrorCodes.ProfileFormatUnsupported,
                 $"Unsupported profile format '{document.Format}'.",
                 document.Format);
         }
@@ -107,7 +107,7 @@ public static class MaskingProfileJson
         if (problems.Count > 0)
         {
             var detail = string.Join("; ", problems);
-            throw new MaskingFormatException("ProfileRulesInvalid", "Invalid rules: " + detail, detail);
+            throw new MaskingFormatException(MaskingErrorCodes.ProfileRulesInvalid, "Invalid rules: " + detail, detail);
         }
 
         return profile;

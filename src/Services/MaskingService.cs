@@ -121,14 +121,14 @@ public sealed class MaskingService : IMaskingService
     {
         var (plan, engine) = await BuildPlanAsync(profile, ct);
         var tableInfo = plan.Schema.FindTable(schema, table)
-            ?? throw new MaskingException("TableNotFound", $"Table {schema}.{table} not found.", schema + "." + table);
+            ?? throw new MaskingException(MaskingErrorCodes.TableNotFound, $"Table {schema}.{table} not found.", schema + "." + table);
 
         // A null or empty asUser previews without switching user. Otherwise the name must match a
         // known database user, ignoring case.
         if (!string.IsNullOrEmpty(asUser) && !plan.AllUsers.Any(u =>
                 string.Equals(u.Name, asUser, StringComparison.OrdinalIgnoreCase)))
         {
-            throw new MaskingException("DatabaseUserNotFound",
+            throw new MaskingException(MaskingErrorCodes.DatabaseUserNotFound,
                 "User '" + asUser + "' does not exist in the database.", asUser);
         }
 
@@ -241,12 +241,12 @@ public sealed class MaskingService : IMaskingService
         var type = provider != DatabaseProviderType.Unknown ? provider : await DetectProviderAsync(connectionName, ct);
         if (type == DatabaseProviderType.Unknown)
         {
-            throw new MaskingException("ProviderNotDetected",
+            throw new MaskingException(MaskingErrorCodes.ProviderNotDetected,
                 "Could not detect the database type of connection '" + connectionName + "'. Select it explicitly.", connectionName);
         }
 
         var engine = GetProvider(type)
-            ?? throw new MaskingException("ProviderNotInstalled",
+            ?? throw new MaskingException(MaskingErrorCodes.ProviderNotInstalled,
                 $"No provider registered for {type}. Install the DalmeBex.{type} package and call .Add{type}() after AddDalmeBex().", type);
         return (connection, engine);
     }
@@ -256,7 +256,7 @@ public sealed class MaskingService : IMaskingService
         var connections = await _connections.GetConnectionsAsync(ct);
         // The first connection whose name matches, ignoring case, wins.
         return connections.FirstOrDefault(c => string.Equals(c.Name, connectionName, StringComparison.OrdinalIgnoreCase))
-            ?? throw new MaskingException("ConnectionNotRegistered",
+            ?? throw new MaskingException(MaskingErrorCodes.ConnectionNotRegistered,
                 "Connection '" + connectionName + "' is not registered.", connectionName);
     }
 
