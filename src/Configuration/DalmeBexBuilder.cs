@@ -39,7 +39,7 @@ public sealed class DalmeBexBuilder
 
     /// <summary>Runs masking on a remote backend instead of locally. The masking service and the profile
     /// store are swapped for the relay versions, so the same IMaskingService code runs either way.</summary>
-    public DalmeBexBuilder UseRemoteServer(Uri backendUrl, string apiKey, string prefix = "api/dbmasking")
+    public DalmeBexBuilder UseRemoteServer(Uri backendUrl, string apiKey, string prefix = RemoteContract.DefaultPrefix)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(apiKey);
 
@@ -50,7 +50,7 @@ public sealed class DalmeBexBuilder
         });
     }
 
-    public DalmeBexBuilder UseRemoteServer(HttpClient httpClient, string apiKey, string prefix = "api/dbmasking")
+    public DalmeBexBuilder UseRemoteServer(HttpClient httpClient, string apiKey, string prefix = RemoteContract.DefaultPrefix)
     {
         // The client's BaseAddress becomes the backend URL. If it is null, the overload below
         // throws ArgumentNullException.

@@ -31,7 +31,7 @@ public sealed class RemoteMaskingOptions
     public HttpClient? HttpClient { get; set; }
 
     /// <summary>Route prefix of the backend API. Default <c>"api/dbmasking"</c>.</summary>
-    public string Prefix { get; set; } = "api/dbmasking";
+    public string Prefix { get; set; } = RemoteContract.DefaultPrefix;
 
     /// <summary>
     /// Shared secret sent on every request as <c>X-DalmeBex-Key</c>. Must match the backend's <c>ApiKey</c>.
@@ -98,9 +98,9 @@ public sealed class RemoteMaskingClient
         var baseUri = http.BaseAddress!.AbsoluteUri.EndsWith('/') ? http.BaseAddress! : new Uri(http.BaseAddress.AbsoluteUri + "/");
         using var request = new HttpRequestMessage(method, new Uri(baseUri, $"{_prefix}/{path}"));
         if (!string.IsNullOrEmpty(_options.ApiKey))
-            request.Headers.Add("X-DalmeBex-Key", _options.ApiKey);
+            request.Headers.Add(RemoteContract.ApiKeyHeader, _options.ApiKey);
         if (!string.IsNullOrEmpty(user))
-            request.Headers.Add("X-DalmeBex-User", Uri.EscapeDataString(user)); // ASCII header value
+            request.Headers.Add(RemoteContract.UserHeader, Uri.EscapeDataString(user)); // ASCII header value
         if (body != null)
             request.Content = JsonContent.Create(body, body.GetType(), options: RemoteContract.JsonOptions);
 
@@ -146,8 +146,8 @@ public sealed class RemoteMaskingClient
                 // "detail" wins over "title" when both exist.
                 if (doc.RootElement.TryGetProperty("detail", out var d)) detail = d.GetString();
                 else if (doc.RootElement.TryGetProperty("title", out var t)) detail = t.GetString();
-                if (doc.RootElement.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String) code = c.GetString();
-                if (doc.RootElement.TryGetProperty("args", out var a) && a.ValueKind == JsonValueKind.Array)
+                if (doc.RootElement.TryGetProperty(RemoteContract.ErrorCodeField, out var c) && c.ValueKind == JsonValueKind.String) code = c.GetString();
+                if (doc.RootElement.TryGetProperty(RemoteContract.ErrorArgsField, out var a) && a.ValueKind == JsonValueKind.Array)
                     args = [.. a.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.ToString())];
             }
         }
