@@ -162,10 +162,9 @@ public sealed class RemoteMaskingClient
         {
             // 401, 403 and 404 keep their coded errors and carry the backend's text; any other
             // status with a message becomes an uncoded InvalidOperationException.
-            Exception ex = response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.NotFound
+            return response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.NotFound
                 ? StatusError(response, detail)
                 : new InvalidOperationException(detail);
-            return ex;
         }
         return StatusError(response, null);
     }
