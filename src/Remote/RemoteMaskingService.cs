@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using DalmeBex.Configuration;
 using DalmeBex.Detection;
 using DalmeBex.Models;
@@ -16,12 +17,12 @@ public sealed class RemoteMaskingService : IMaskingService
 {
     private readonly RemoteMaskingClient client;
     private readonly IMaskingUserAccessor userAccessor;
-    private readonly Microsoft.Extensions.Options.IOptions<Configuration.DalmeBexOptions> options;
+    private readonly IOptions<DalmeBexOptions> options;
 
     public RemoteMaskingService(
         RemoteMaskingClient client,
         IMaskingUserAccessor userAccessor,
-        Microsoft.Extensions.Options.IOptions<Configuration.DalmeBexOptions> options)
+        IOptions<DalmeBexOptions> options)
     {
         this.client = client;
         this.userAccessor = userAccessor;
@@ -35,7 +36,7 @@ public sealed class RemoteMaskingService : IMaskingService
     public IReadOnlyList<IDatabaseMaskingProvider> Providers =>
         client.CachedProviders.Select<ProviderInfo, IDatabaseMaskingProvider>(p => new RemoteProviderInfo(p)).ToList();
 
-    public IDatabaseMaskingProvider? GetProvider(Models.DatabaseProviderType type)
+    public IDatabaseMaskingProvider? GetProvider(DatabaseProviderType type)
     {
         ProviderInfo? info = client.CachedProviders.FirstOrDefault(p => p.Type == type);
         return info is null ? null : new RemoteProviderInfo(info);
@@ -51,53 +52,53 @@ public sealed class RemoteMaskingService : IMaskingService
         return connections!.Select(c => new MaskingConnection(c.Name, ConnectionString: "", c.Provider)).ToList();
     }
 
-    public async Task<Models.DatabaseProviderType> DetectProviderAsync(string connectionName, CancellationToken ct = default) =>
-        await client.GetAsync<Models.DatabaseProviderType>($"connections/{Esc(connectionName)}/provider", await User(), ct);
+    public async Task<DatabaseProviderType> DetectProviderAsync(string connectionName, CancellationToken ct = default) =>
+        await client.GetAsync<DatabaseProviderType>($"connections/{Esc(connectionName)}/provider", await User(), ct);
 
     public async Task<(bool Success, string Message)> TestConnectionAsync(
-        string connectionName, Models.DatabaseProviderType provider = Models.DatabaseProviderType.Unknown, CancellationToken ct = default)
+        string connectionName, DatabaseProviderType provider = DatabaseProviderType.Unknown, CancellationToken ct = default)
     {
         ConnectionTestResult result = await client.PostAsync<ConnectionTestResult>(
             $"connections/{Esc(connectionName)}/test?provider={provider}", body: null, await User(), ct);
         return (result.Success, result.Message);
     }
 
-    public async Task<Models.DatabaseSchema> GetSchemaAsync(
-        string connectionName, Models.DatabaseProviderType provider = Models.DatabaseProviderType.Unknown,
+    public async Task<DatabaseSchema> GetSchemaAsync(
+        string connectionName, DatabaseProviderType provider = DatabaseProviderType.Unknown,
         bool forceRefresh = false, CancellationToken ct = default) =>
-        await client.GetAsync<Models.DatabaseSchema>(
+        await client.GetAsync<DatabaseSchema>(
             $"connections/{Esc(connectionName)}/schema?provider={provider}&refresh={forceRefresh}", await User(), ct);
 
-    public async Task<IReadOnlyList<Models.DatabaseUser>> GetUsersAsync(
-        string connectionName, Models.DatabaseProviderType provider = Models.DatabaseProviderType.Unknown,
+    public async Task<IReadOnlyList<DatabaseUser>> GetUsersAsync(
+        string connectionName, DatabaseProviderType provider = DatabaseProviderType.Unknown,
         bool forceRefresh = false, CancellationToken ct = default)
     {
-        List<Models.DatabaseUser>? users = await client.GetAsync<List<Models.DatabaseUser>>(
+        List<DatabaseUser>? users = await client.GetAsync<List<DatabaseUser>>(
             $"connections/{Esc(connectionName)}/users?provider={provider}&refresh={forceRefresh}", await User(), ct);
         return users!;
     }
 
-    public IReadOnlyList<Models.MaskingSuggestion> SuggestRules(Models.DatabaseSchema schema) =>
+    public IReadOnlyList<MaskingSuggestion> SuggestRules(DatabaseSchema schema) =>
         new SensitiveColumnDetector(options.Value.SensitivePatterns).Suggest(schema);
 
-    public async Task<Models.MaskingScript> GenerateScriptAsync(
-        Models.MaskingProfile profile, bool remove = false, CancellationToken ct = default) =>
-        await client.PostAsync<Models.MaskingScript>($"script?remove={remove}", profile, await User(), ct);
+    public async Task<MaskingScript> GenerateScriptAsync(
+        MaskingProfile profile, bool remove = false, CancellationToken ct = default) =>
+        await client.PostAsync<MaskingScript>($"script?remove={remove}", profile, await User(), ct);
 
-    public Task<Models.MaskingExecutionResult> ApplyAsync(Models.MaskingProfile profile, CancellationToken ct = default) => ExecuteAsync(profile, "apply", ct);
+    public Task<MaskingExecutionResult> ApplyAsync(MaskingProfile profile, CancellationToken ct = default) => ExecuteAsync(profile, "apply", ct);
 
-    public Task<Models.MaskingExecutionResult> RemoveAsync(Models.MaskingProfile profile, CancellationToken ct = default) => ExecuteAsync(profile, "remove", ct);
+    public Task<MaskingExecutionResult> RemoveAsync(MaskingProfile profile, CancellationToken ct = default) => ExecuteAsync(profile, "remove", ct);
 
-    public async Task<Models.DataPreview> PreviewDataAsync(
-        Models.MaskingProfile profile, string? schema, string table, string? asUser, CancellationToken ct = default)
+    public async Task<DataPreview> PreviewDataAsync(
+        MaskingProfile profile, string? schema, string table, string? asUser, CancellationToken ct = default)
     {
-        Models.DataPreview preview = await client.PostAsync<Models.DataPreview>(
+        DataPreview preview = await client.PostAsync<DataPreview>(
             "preview", new PreviewRequest(profile, schema, table, asUser), await User(), ct);
         RemoteMaskingClient.Normalize(preview);
         return preview;
     }
 
-    private async Task<Models.MaskingExecutionResult> ExecuteAsync(Models.MaskingProfile profile, string action, CancellationToken ct)
+    private async Task<MaskingExecutionResult> ExecuteAsync(MaskingProfile profile, string action, CancellationToken ct)
     {
         // The action string is also the endpoint path, "apply" or "remove", so it must match a
         // backend route.
@@ -138,29 +139,29 @@ public sealed class RemoteMaskingProfileStore : IMaskingProfileStore
         this.userAccessor = userAccessor;
     }
 
-    public async Task<IReadOnlyList<Models.MaskingProfile>> GetProfilesAsync(CancellationToken ct = default) =>
-        await client.GetAsync<List<Models.MaskingProfile>>("profiles", await User(), ct);
+    public async Task<IReadOnlyList<MaskingProfile>> GetProfilesAsync(CancellationToken ct = default) =>
+        await client.GetAsync<List<MaskingProfile>>("profiles", await User(), ct);
 
-    public async Task<Models.MaskingProfile?> GetProfileAsync(int id, CancellationToken ct = default) =>
-        await client.GetAsync<Models.MaskingProfile?>($"profiles/{id}", await User(), ct);
+    public async Task<MaskingProfile?> GetProfileAsync(int id, CancellationToken ct = default) =>
+        await client.GetAsync<MaskingProfile?>($"profiles/{id}", await User(), ct);
 
-    public async Task<Models.MaskingProfile?> GetProfileByNameAsync(string name, CancellationToken ct = default) =>
-        await client.GetAsync<Models.MaskingProfile?>($"profiles/by-name/{Uri.EscapeDataString(name)}", await User(), ct);
+    public async Task<MaskingProfile?> GetProfileByNameAsync(string name, CancellationToken ct = default) =>
+        await client.GetAsync<MaskingProfile?>($"profiles/by-name/{Uri.EscapeDataString(name)}", await User(), ct);
 
-    public async Task<Models.MaskingProfile> SaveProfileAsync(Models.MaskingProfile profile, CancellationToken ct = default) =>
-        await client.PostAsync<Models.MaskingProfile>("profiles", profile, await User(), ct);
+    public async Task<MaskingProfile> SaveProfileAsync(MaskingProfile profile, CancellationToken ct = default) =>
+        await client.PostAsync<MaskingProfile>("profiles", profile, await User(), ct);
 
     public async Task DeleteProfileAsync(int id, CancellationToken ct = default) =>
         await client.SendAsync(HttpMethod.Delete, $"profiles/{id}", body: null, await User(), ct);
 
-    public async Task UpdateStatusAsync(int id, Models.ProfileStatus status, DateTimeOffset? lastAppliedAt, CancellationToken ct = default) =>
+    public async Task UpdateStatusAsync(int id, ProfileStatus status, DateTimeOffset? lastAppliedAt, CancellationToken ct = default) =>
         await client.SendAsync(HttpMethod.Put, $"profiles/{id}/status", new StatusUpdate(status, lastAppliedAt), await User(), ct);
 
-    public async Task AddAuditAsync(Models.MaskingAuditEntry entry, CancellationToken ct = default) =>
+    public async Task AddAuditAsync(MaskingAuditEntry entry, CancellationToken ct = default) =>
         await client.SendAsync(HttpMethod.Post, "audit", entry, await User(), ct);
 
-    public async Task<IReadOnlyList<Models.MaskingAuditEntry>> GetAuditAsync(int? profileId = null, int take = 200, CancellationToken ct = default) =>
-        await client.GetAsync<List<Models.MaskingAuditEntry>>($"audit?take={take}{(profileId is null ? "" : $"&profileId={profileId}")}", await User(), ct);
+    public async Task<IReadOnlyList<MaskingAuditEntry>> GetAuditAsync(int? profileId = null, int take = 200, CancellationToken ct = default) =>
+        await client.GetAsync<List<MaskingAuditEntry>>($"audit?take={take}{(profileId is null ? "" : $"&profileId={profileId}")}", await User(), ct);
 
     private Task<string?> User() => userAccessor.GetCurrentUserAsync();
 }
