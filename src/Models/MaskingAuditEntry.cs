@@ -1,7 +1,7 @@
 namespace DalmeBex.Models;
 
 /// <summary>
-/// One row of the masking history — an record of something that ran against a connection,
+/// One row of the masking history — a record of something that ran against a connection,
 /// including the script and any error.
 /// </summary>
 public class MaskingAuditEntry
